@@ -49,15 +49,16 @@ namespace FmProcessLauncher
                 if (args.Length > 1)
                 {
                     // Rejoins args[1..] with single spaces, last one appended alone so no trailing
-                    // space. Quoting is lost: an argument that contained spaces splits into
-                    // several on the child side.
+                    // space. An argument that holds a space is put in double quotes, so that it
+                    // reaches the child whole.
+                    Func<string, string> quote = arg => arg.Contains(" ") ? "\"" + arg + "\"" : arg;
                     for (int i = 1; i < args.Length - 1; i++)
                     {
-                        arguments.Append(args[i]);
+                        arguments.Append(quote(args[i]));
                         arguments.Append(' ');
                     }
 
-                    arguments.Append(args[args.Length - 1]);
+                    arguments.Append(quote(args[args.Length - 1]));
                 }
 
                 var processStartInfo = new ProcessStartInfo
