@@ -50,8 +50,11 @@ namespace FmProcessLauncher
                 {
                     // Rejoins args[1..] with single spaces, last one appended alone so no trailing
                     // space. An argument that holds a space is put in double quotes, so that it
-                    // reaches the child whole.
-                    Func<string, string> quote = arg => arg.Contains(" ") ? "\"" + arg + "\"" : arg;
+                    // reaches the child whole; its trailing backslashes are doubled, so that they
+                    // don't escape the closing quote.
+                    Func<string, string> quote = arg => arg.Contains(" ")
+                        ? "\"" + arg + new string('\\', arg.Length - arg.TrimEnd('\\').Length) + "\""
+                        : arg;
                     for (int i = 1; i < args.Length - 1; i++)
                     {
                         arguments.Append(quote(args[i]));

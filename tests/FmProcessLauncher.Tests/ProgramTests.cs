@@ -18,8 +18,8 @@ namespace FmProcessLauncher.Tests
             string output = Path.GetTempFileName();
             string script = WriteScript("for a in \"$@\"; do echo \"$a\" >> " + output + "; done\nexit 3\n");
 
-            Assert.Equal(0, Program.Main(new[] { "/bin/sh", script, "one", "two words", "three" }));
-            Assert.Equal(new[] { "one", "two words", "three" }, File.ReadAllLines(output));
+            Assert.Equal(0, Program.Main(new[] { "/bin/sh", script, "one", "two words", @"C:\My Dir\", "three" }));
+            Assert.Equal(new[] { "one", "two words", @"C:\My Dir\", "three" }, File.ReadAllLines(output));
         }
 
         [Fact]
