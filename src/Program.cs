@@ -113,8 +113,8 @@ namespace FmProcessLauncher
             // the event carrying its id. The handle is never disposed; it must stay alive while
             // the wait is registered.
             var closeEvent = new EventWaitHandle(false, EventResetMode.ManualReset, CloseEventNamePrefix + Process.GetCurrentProcess().Id);
-            // Timeout -1 waits forever, and executeOnlyOnce fires the callback at most once.
-            ThreadPool.RegisterWaitForSingleObject(closeEvent, OnExitRequested, null, -1, true);
+            // Waits forever, and executeOnlyOnce fires the callback at most once.
+            ThreadPool.RegisterWaitForSingleObject(closeEvent, OnExitRequested, null, Timeout.Infinite, true);
         }
 
         private static void OnExitRequested(object state, bool timedOut)
